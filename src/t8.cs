@@ -1,5 +1,6 @@
 using System;
 using MultiMethods;
+using Activator = MultiMethods.Activator;
 
 public enum EnumT {One, Two};
 
